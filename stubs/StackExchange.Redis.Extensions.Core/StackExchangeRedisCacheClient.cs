@@ -33,13 +33,13 @@ namespace StackExchange.Redis.Extensions.Core
 
 		public IDictionary<string, T> GetAll<T>(IEnumerable<string> keys)
 		{
-			var redisKeys = keys.Select(x => (RedisKey)x).ToArray();
+			var redisKeys = ToKeys(keys);
 			return ReadAll<T>(redisKeys, Database.StringGet(redisKeys));
 		}
 
 		public async Task<IDictionary<string, T>> GetAllAsync<T>(IEnumerable<string> keys)
 		{
-			var redisKeys = keys.Select(x => (RedisKey)x).ToArray();
+			var redisKeys = ToKeys(keys);
 			return ReadAll<T>(redisKeys, await Database.StringGetAsync(redisKeys));
 		}
 
@@ -80,7 +80,7 @@ namespace StackExchange.Redis.Extensions.Core
 
 		public Task RemoveAllAsync(IEnumerable<string> keys)
 		{
-			return Database.KeyDeleteAsync(keys.Select(x => (RedisKey)x).ToArray());
+			return Database.KeyDeleteAsync(ToKeys(keys));
 		}
 
 		public void FlushDb()
@@ -135,6 +135,11 @@ namespace StackExchange.Redis.Extensions.Core
 				result[keys[i]] = Read<T>(values[i]);
 			}
 			return result;
+		}
+
+		protected static RedisKey[] ToKeys(IEnumerable<string> keys)
+		{
+			return keys.Select(x => (RedisKey)x).ToArray();
 		}
 
 		protected KeyValuePair<RedisKey, RedisValue>[] ToPairs<T>(IList<Tuple<string, T>> items)
