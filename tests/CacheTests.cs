@@ -49,6 +49,15 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
 
         [MultiCacheProvider(varyByParamsType: VaryByParamsType.Annotated)]
         public virtual string Keyed([CacheParam] int id, string name) { return name + id; }
+
+        [MultiCacheProvider(varyByParamsType: VaryByParamsType.Annotated)]
+        public virtual string Listed([CacheParam] int[] ids) { return string.Join(",", ids); }
+
+        [MultiCacheProvider]
+        public virtual string Fail() { Next("fail"); throw new InvalidOperationException(); }
+
+        [MultiCacheProvider]
+        public virtual async Task<string> FailAsync() { await Task.Delay(1); Next("failasync"); throw new InvalidOperationException(); }
     }
 
     public class Recorder : IInterceptor
@@ -106,6 +115,10 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
             Assert.Equal(1, Service.Calls);
             Assert.Equal("get1", Redis.Get<string>(Key("get")));
             Assert.InRange(Connection.GetDatabase(TestDatabase).KeyTimeToLive(Key("get")).Value.TotalSeconds, 25, 30);
+
+            // a method that throws runs once, and its own exception reaches the caller
+            Assert.Throws<InvalidOperationException>(() => Service.Fail());
+            Assert.Equal(2, Service.Calls);
         }
 
         [Fact]
@@ -114,6 +127,9 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
             Assert.Equal("getasync1", await Service.GetAsync());
             Assert.Equal("getasync1", await Service.GetAsync());
             Assert.Equal(1, Service.Calls);
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => Service.FailAsync());
+            Assert.Equal(2, Service.Calls);
         }
 
         [Fact]
@@ -130,6 +146,10 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
             Assert.Equal("pre_k_args_suf" + md5, all.GetCacheKey(invocation));
             Assert.Equal("pre_k_args_suf7::\"x\"", all.GetCacheKeyRaw(invocation));
             Assert.Throws<InvalidOperationException>(() => new MultiCacheProviderAttribute(""));
+
+            // an annotated argument with no text form of its own still tells its calls apart
+            Assert.Equal("1", Service.Listed(new[] { 1 }));
+            Assert.Equal("2", Service.Listed(new[] { 2 }));
         }
 
         [Fact]
@@ -195,19 +215,27 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
 
             Assert.Equal("get1", service.Get());
             Assert.Equal("getasync2", await service.GetAsync());
-            Assert.Equal(2, Appender.GetEvents().Count(x => x.Level == Level.Error));
+            Assert.Equal("slow3", service.Slow());
+            // an entry the method's type can't read: answered by the method running beside it, once
+            Redis.Store(Key("slow"), 5);
+            Assert.Equal("slow1", Service.Slow());
+            Thread.Sleep(700);
+            Assert.Equal(3, service.Calls);
+            Assert.Equal(1, Service.Calls);
+            Assert.Equal(3, Appender.GetEvents().Count(x => x.Level == Level.Error));
         }
 
         [Fact]
         public void J9_TryGetCacheAsyncWithTheCallersOwnInvocation()
         {
-            var attr = typeof(Service).GetMethod("Get").GetCustomAttribute<MultiCacheProviderAttribute>();
-            var service = Generator.CreateClassProxy<Service>(new Recorder(x =>
-                x.ReturnValue = Task.Run(() => CacheProxy.TryGetCacheAsync<string>(attr, x)).Result));
+            var service = Generator.CreateClassProxy<Service>(new Recorder(x => x.ReturnValue = Task.Run(() =>
+                CacheProxy.TryGetCacheAsync<string>(x.Method.GetCustomAttribute<MultiCacheProviderAttribute>(), x)).GetAwaiter().GetResult()));
 
             Assert.Equal("get1", service.Get());
             Assert.Equal("get1", service.Get());
             Assert.Equal(1, service.Calls);
+            Assert.Throws<InvalidOperationException>(() => service.Fail());
+            Assert.Equal(2, service.Calls);
         }
 
         [Fact]

@@ -114,7 +114,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
                         listParams.Add(invocation.Arguments[i]);
                 }
 
-                var arguments = string.Join("::", listParams);
+                var arguments = string.Join("::", listParams.Select(x => JSON.SerializeDynamic(x)));
                 var argumentHash = KeySufix + arguments;
 
                 return $"{KeyPrefix}_{Key}_args_{argumentHash}".ToLower();

@@ -73,8 +73,8 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
                         var cacheMi = typeof(CacheProxy).GetMethod("TryGetCache");
                         var genCacheMi = cacheMi.MakeGenericMethod(returnType);
 
-                        var myCache = genCacheMi.Invoke(CacheProxy,
-                            new object[] { multiCacheProviderAttribute, invocation, ForceRefreshCache });
+                        var myCache = genCacheMi.Invoke(CacheProxy, BindingFlags.DoNotWrapExceptions, null,
+                            new object[] { multiCacheProviderAttribute, invocation, ForceRefreshCache }, null);
 
                         invocation.ReturnValue = myCache;
                     }
@@ -101,9 +101,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
             }
             catch (Exception e)
             {
-                invocation.Proceed();
                 Log.Error("Error MultiCacheProviderInterceptor Getting Cache", e);
-                invocation.Proceed();
                 throw;
             }
         }

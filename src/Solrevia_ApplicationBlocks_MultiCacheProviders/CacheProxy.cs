@@ -23,10 +23,12 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 
 		public async Task<T> TryGetCacheAsync<T>(IMultiCacheProviderConfig attr, IInvocation invocation)
 		{
+			bool proceeded = false;
 			try
 			{
 				if (attr.IsDisable)
 				{
+					proceeded = true;
 					invocation.Proceed();
 					return (T)invocation.ReturnValue;
 				}
@@ -45,6 +47,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					if (equalityComparer.Equals(rtnValue, cacheMiss))
 					{
 						//cache miss, do the proxy call and store the value
+						proceeded = true;
 						invocation.Proceed();
 						rtnValue = (T)invocation.ReturnValue;
 						CacheProviders[attr.CacheProvider].Store(key, rtnValue, TimeSpan.FromSeconds(attr.TTLSec));
@@ -64,6 +67,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					Task<T> cacheTask = CacheProviders[attr.CacheProvider].GetAsync<T>(key);
 					Task<T> proxyTask = Task.Run(() =>
 					{
+						proceeded = true;
 						invocation.Proceed();
 						T proxyValue = (T)invocation.ReturnValue;
 						CacheProviders[attr.CacheProvider].Store(key, proxyValue, TimeSpan.FromSeconds(attr.TTLSec));
@@ -75,7 +79,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					Task<T> firstTaskToComplete = Task.WhenAny(cacheTask, proxyTask).Result;
 
 					//Received response from cache, return imedeatly (quick that there be a value in the cache)
-					rtnValue = firstTaskToComplete.Result;
+					rtnValue = firstTaskToComplete.IsFaulted ? default(T) : firstTaskToComplete.Result;
 					if (firstTaskToComplete == cacheTask && !equalityComparer.Equals(rtnValue, cacheMiss))
 					{
 						stopWatch.Stop();
@@ -83,7 +87,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					}
 					else //proxy call finished first
 					{
-						rtnValue = proxyTask.Result;
+						rtnValue = proxyTask.GetAwaiter().GetResult();
 						stopWatch.Stop();
 						Log.InfoFormat("Cache Miss, ElapsedMillis:{4}, TryGetCacheAsync key:{0}, Config.TTLSec:{1}, Config.MinimizeCacheMiss:{2}, Config.VaryByParamsType:{3} ", key, attr.TTLSec, attr.MinimizeCacheMiss, attr.VaryByParamsType, stopWatch.ElapsedMilliseconds);
 					}
@@ -106,17 +110,26 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					Log.ErrorFormat("Exception Calling TryGetCacheAsync cacheKey:{1} Error trying to Serialize IMultiCacheProviderConfig");
 				}
 				Log.ErrorFormat("Exception Calling TryGetCacheAsync cacheKey:{1} MultiCacheProviderAttribute:{0}", attrJsonVal, attr.GetCacheKey(invocation));
-				invocation.Proceed();
+				if (!proceeded)
+				{
+					invocation.Proceed();
+				}
+				else if (invocation.ReturnValue == null)
+				{
+					throw;
+				}
 				return (T)invocation.ReturnValue;
 			}
 		}
 
 		public T TryGetCache<T>(IMultiCacheProviderConfig attr, IInvocation invocation, bool forceRefresh = false)
 		{
+			bool proceeded = false;
 			try
 			{
 				if (attr.IsDisable)
 				{
+					proceeded = true;
 					invocation.Proceed();
 					return (T)invocation.ReturnValue;
 				}
@@ -131,6 +144,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 				if (forceRefresh)
 				{
 					//force the sync proxy call and update the cache
+					proceeded = true;
 					invocation.Proceed();
 					rtnValue = (T)invocation.ReturnValue;
 
@@ -148,6 +162,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					if (equalityComparer.Equals(rtnValue, objectType))
 					{
 						//cache miss, do the proxy call and store the value
+						proceeded = true;
 						invocation.Proceed();
 						rtnValue = (T)invocation.ReturnValue;
 						CacheProviders[attr.CacheProvider].Store(key, rtnValue, TimeSpan.FromSeconds(attr.TTLSec));
@@ -167,6 +182,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					Task<T> cacheTask = CacheProviders[attr.CacheProvider].GetAsync<T>(key);
 					Task<T> proxyTask = Task.Run(() =>
 					{
+						proceeded = true;
 						invocation.Proceed();
 						T proxyValue = (T)invocation.ReturnValue;
 						CacheProviders[attr.CacheProvider].Store(key, proxyValue, TimeSpan.FromSeconds(attr.TTLSec));
@@ -178,7 +194,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					Task<T> firstTaskToComplete = Task.WhenAny(cacheTask, proxyTask).Result;
 
 					//Received response from cache, return imedeatly (quick that there be a value in the cache)
-					rtnValue = firstTaskToComplete.Result;
+					rtnValue = firstTaskToComplete.IsFaulted ? default(T) : firstTaskToComplete.Result;
 					if (firstTaskToComplete == cacheTask && !equalityComparer.Equals(rtnValue, objectType))
 					{
 						stopWatch.Stop();
@@ -186,7 +202,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					}
 					else //proxy call finished first
 					{
-						rtnValue = proxyTask.Result;
+						rtnValue = proxyTask.GetAwaiter().GetResult();
 						stopWatch.Stop();
 						Log.InfoFormat("Cache Miss, ElapsedMillis:{4}, TryGetCache key:{0}, Config.TTLSec:{1}, Config.MinimizeCacheMiss:{2}, Config.VaryByParamsType:{3} ", key, attr.TTLSec, attr.MinimizeCacheMiss, attr.VaryByParamsType, stopWatch.ElapsedMilliseconds);
 					}
@@ -209,19 +225,29 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					Log.ErrorFormat("Exception Calling TryGetCache cacheKey:{1} Error trying to Serialize IMultiCacheProviderConfig");
 				}
 				Log.ErrorFormat("Exception Calling TryGetCache cacheKey:{1} MultiCacheProviderAttribute:{0}", attrJsonVal, attr.GetCacheKey(invocation));
-				invocation.Proceed();
+				if (!proceeded)
+				{
+					invocation.Proceed();
+				}
+				else if (invocation.ReturnValue == null)
+				{
+					throw;
+				}
 				return (T)invocation.ReturnValue;
 			}
 		}
 
 		public async Task<T> TryGetCacheForTask<T>(IMultiCacheProviderConfig attr, IInvocation invocation, bool forceRefresh = false)
 		{
+			bool proceeded = false;
+			Task<T> proxyCall = null;
 			try
 			{
 				if (attr.IsDisable)
 				{
+					proceeded = true;
 					invocation.Proceed();
-					return await (Task<T>)invocation.ReturnValue;
+					return await (proxyCall = (Task<T>)invocation.ReturnValue);
 				}
 				Stopwatch stopWatch = Stopwatch.StartNew();
 				T rtnValue = default(T);
@@ -234,8 +260,9 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 				if (forceRefresh)
 				{
 					//force the proxy call and update the cache
+					proceeded = true;
 					invocation.Proceed();
-					rtnValue = await (Task<T>)invocation.ReturnValue;
+					rtnValue = await (proxyCall = (Task<T>)invocation.ReturnValue);
 
 					CacheProviders[attr.CacheProvider].Store(key, rtnValue, TimeSpan.FromSeconds(attr.TTLSec));
 					stopWatch.Stop();
@@ -251,8 +278,9 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					if (equalityComparer.Equals(rtnValue, objectType))
 					{
 						//cache miss, do the proxy call and store the value
+						proceeded = true;
 						invocation.Proceed();
-						rtnValue = await (Task<T>)invocation.ReturnValue;
+						rtnValue = await (proxyCall = (Task<T>)invocation.ReturnValue);
 						CacheProviders[attr.CacheProvider].Store(key, rtnValue, TimeSpan.FromSeconds(attr.TTLSec));
 						stopWatch.Stop();
 						Log.InfoFormat("Cache Miss, ElapsedMillis:{4}, TryGetCacheForTask key:{0}, Config.TTLSec:{1}, Config.MinimizeCacheMiss:{2}, Config.VaryByParamsType:{3} ", key, attr.TTLSec, attr.MinimizeCacheMiss, attr.VaryByParamsType, stopWatch.ElapsedMilliseconds);
@@ -270,8 +298,9 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					Task<T> cacheTask = CacheProviders[attr.CacheProvider].GetAsync<T>(key);
 					Task<T> proxyTask = Task.Run(() =>
 					{
+						proceeded = true;
 						invocation.Proceed();
-						T proxyValue = ((Task<T>)invocation.ReturnValue).Result;
+						T proxyValue = (proxyCall = (Task<T>)invocation.ReturnValue).Result;
 
 						CacheProviders[attr.CacheProvider].Store(key, proxyValue, TimeSpan.FromSeconds(attr.TTLSec));
 
@@ -282,7 +311,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					Task<T> firstTaskToComplete = Task.WhenAny(cacheTask, proxyTask).Result;
 
 					//Received response from cache, return imedeatly (quick that there be a value in the cache)
-					rtnValue = ((Task<T>)firstTaskToComplete).Result;
+					rtnValue = firstTaskToComplete.IsFaulted ? default(T) : ((Task<T>)firstTaskToComplete).Result;
 					if (firstTaskToComplete == cacheTask && !equalityComparer.Equals(rtnValue, objectType))
 					{
 						stopWatch.Stop();
@@ -313,8 +342,16 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					Log.ErrorFormat("Exception Calling TryGetCache TryGetCacheForTask:{1} Error trying to Serialize IMultiCacheProviderConfig");
 				}
 				Log.ErrorFormat("Exception Calling TryGetCacheForTask cacheKey:{1} MultiCacheProviderAttribute:{0}", attrJsonVal, attr.GetCacheKey(invocation));
-				invocation.Proceed();
-				return await (Task<T>)invocation.ReturnValue;
+				if (!proceeded)
+				{
+					invocation.Proceed();
+					proxyCall = (Task<T>)invocation.ReturnValue;
+				}
+				else if (proxyCall == null)
+				{
+					throw;
+				}
+				return await proxyCall;
 			}
 		}
 
