@@ -311,7 +311,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					Task<T> firstTaskToComplete = Task.WhenAny(cacheTask, proxyTask).Result;
 
 					//Received response from cache, return imedeatly (quick that there be a value in the cache)
-					rtnValue = firstTaskToComplete.IsFaulted ? default(T) : ((Task<T>)firstTaskToComplete).Result;
+					rtnValue = firstTaskToComplete.IsFaulted ? default(T) : firstTaskToComplete.Result;
 					if (firstTaskToComplete == cacheTask && !equalityComparer.Equals(rtnValue, objectType))
 					{
 						stopWatch.Stop();

@@ -69,7 +69,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 
             if (this.VaryByParamsType != VaryByParamsType.None)
             {
-                var arguments = ((object[])(invocation.Arguments)).Select(x => JSON.SerializeDynamic(x)).ToArray();
+                var arguments = invocation.Arguments.Select(x => JSON.SerializeDynamic(x)).ToArray();
 
                 var argumentsRaw = string.Join("::", arguments);
 
@@ -94,7 +94,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
             }
             else if (VaryByParamsType == VaryByParamsType.All)
             {
-                var arguments = ((object[])(invocation.Arguments)).Select(x => JSON.SerializeDynamic(x)).ToArray();
+                var arguments = invocation.Arguments.Select(x => JSON.SerializeDynamic(x)).ToArray();
 
                 var argumentsHash = CrypterHelper.CalculateMD5Hash(string.Join("::", arguments));
 

@@ -121,7 +121,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
         private static bool IsAsyncInvocation(MethodInfo methodInfo)
         {
             var type = typeof(System.Runtime.CompilerServices.AsyncStateMachineAttribute);
-            var attrib = (System.Runtime.CompilerServices.AsyncStateMachineAttribute)methodInfo.GetCustomAttribute(type);
+            var attrib = methodInfo.GetCustomAttribute(type);
             return !(attrib == null);
         }
     }
