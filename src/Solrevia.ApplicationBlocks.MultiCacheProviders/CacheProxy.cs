@@ -139,7 +139,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 				string key = attr.GetCacheKey(invocation);
 
                  EqualityComparer<T> equalityComparer = EqualityComparer<T>.Default;
-                T objectType = default(T);
+                T cacheMiss = default(T);
 
 				if (forceRefresh)
 				{
@@ -159,7 +159,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					//normal objectcaching
 					rtnValue = CacheProviders[attr.CacheProvider].Get<T>(key);
 
-					if (equalityComparer.Equals(rtnValue, objectType))
+					if (equalityComparer.Equals(rtnValue, cacheMiss))
 					{
 						//cache miss, do the proxy call and store the value
 						proceeded = true;
@@ -195,7 +195,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 
 					//Received response from cache, return imedeatly (quick that there be a value in the cache)
 					rtnValue = firstTaskToComplete.IsFaulted ? default(T) : firstTaskToComplete.Result;
-					if (firstTaskToComplete == cacheTask && !equalityComparer.Equals(rtnValue, objectType))
+					if (firstTaskToComplete == cacheTask && !equalityComparer.Equals(rtnValue, cacheMiss))
 					{
 						stopWatch.Stop();
 						Log.InfoFormat("Cache Hit, ElapsedMillis:{4}, TryGetCache key:{0}, Config.TTLSec:{1}, Config.MinimizeCacheMiss:{2}, Config.VaryByParamsType:{3} ", key, attr.TTLSec, attr.MinimizeCacheMiss, attr.VaryByParamsType, stopWatch.ElapsedMilliseconds);
@@ -255,7 +255,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 				string key = attr.GetCacheKey(invocation);
 
                  EqualityComparer<T> equalityComparer = EqualityComparer<T>.Default;
-                T objectType = default(T);
+                T cacheMiss = default(T);
 
 				if (forceRefresh)
 				{
@@ -275,7 +275,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 					//normal objectcaching
 					rtnValue = CacheProviders[attr.CacheProvider].Get<T>(key);
 
-					if (equalityComparer.Equals(rtnValue, objectType))
+					if (equalityComparer.Equals(rtnValue, cacheMiss))
 					{
 						//cache miss, do the proxy call and store the value
 						proceeded = true;
@@ -312,7 +312,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders
 
 					//Received response from cache, return imedeatly (quick that there be a value in the cache)
 					rtnValue = firstTaskToComplete.IsFaulted ? default(T) : firstTaskToComplete.Result;
-					if (firstTaskToComplete == cacheTask && !equalityComparer.Equals(rtnValue, objectType))
+					if (firstTaskToComplete == cacheTask && !equalityComparer.Equals(rtnValue, cacheMiss))
 					{
 						stopWatch.Stop();
 						Log.InfoFormat("Cache Hit, ElapsedMillis:{4}, TryGetCacheForTask key:{0}, Config.TTLSec:{1}, Config.MinimizeCacheMiss:{2}, Config.VaryByParamsType:{3} ", key, attr.TTLSec, attr.MinimizeCacheMiss, attr.VaryByParamsType, stopWatch.ElapsedMilliseconds);
