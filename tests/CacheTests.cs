@@ -108,7 +108,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public void J1_SyncResultIsStoredWithItsTtl()
+        public void SyncResultIsStoredWithItsTtl()
         {
             Assert.Equal("get1", Service.Get());
             Assert.Equal("get1", Service.Get());
@@ -122,7 +122,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public async Task J2_TaskResultIsStored()
+        public async Task TaskResultIsStored()
         {
             Assert.Equal("getasync1", await Service.GetAsync());
             Assert.Equal("getasync1", await Service.GetAsync());
@@ -133,7 +133,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public void J3_CacheKeyForms()
+        public void CacheKeyForms()
         {
             IInvocation invocation = null;
             Generator.CreateClassProxy<Service>(new Recorder(x => invocation = x)).Keyed(7, "x");
@@ -153,7 +153,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public void J4_EntryExpiresAfterTtl()
+        public void EntryExpiresAfterTtl()
         {
             Assert.Equal("short1", Service.Short());
             Assert.Equal("short1", Service.Short());
@@ -162,7 +162,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public async Task J5_ForceRefreshRunsTheMethodAndOverwritesTheEntry()
+        public async Task ForceRefreshRunsTheMethodAndOverwritesTheEntry()
         {
             Service.Get();
             await Service.GetAsync();
@@ -175,7 +175,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public void J6_MinimizeCacheMissAnswersFromTheCacheAndRefreshesIt()
+        public void MinimizeCacheMissAnswersFromTheCacheAndRefreshesIt()
         {
             Assert.Equal("slow1", Service.Slow());
             Assert.Equal("slow1", Service.Slow());
@@ -184,7 +184,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public void J7_BypassRunsTheMethodEveryTimeAndStoresNothing()
+        public void BypassRunsTheMethodEveryTimeAndStoresNothing()
         {
             Service.Disabled();
             Service.Disabled();
@@ -209,7 +209,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public async Task J8_WhenRedisIsDownTheMethodStillAnswers()
+        public async Task WhenRedisIsDownTheMethodStillAnswers()
         {
             var service = Wire(new RedisCacheProvider(new JsonRedisSerializer(), "localhost:1,abortConnect=false,connectTimeout=100,syncTimeout=100"));
 
@@ -226,7 +226,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public void J9_TryGetCacheAsyncWithTheCallersOwnInvocation()
+        public void TryGetCacheAsyncWithTheCallersOwnInvocation()
         {
             var service = Generator.CreateClassProxy<Service>(new Recorder(x => x.ReturnValue = Task.Run(() =>
                 CacheProxy.TryGetCacheAsync<string>(x.Method.GetCustomAttribute<MultiCacheProviderAttribute>(), x)).GetAwaiter().GetResult()));
@@ -239,7 +239,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public async Task J10_ClearAllKeys()
+        public async Task ClearAllKeys()
         {
             Service.Get();
             CacheProxy.ClearAllKeys(CacheProviderType.Redis);
@@ -251,7 +251,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public async Task J11_DumpAllKeysToLog()
+        public async Task DumpAllKeysToLog()
         {
             Service.Get();
             CacheProxy.DumpAllKeysToLog(CacheProviderType.Redis);
@@ -262,7 +262,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public void J12_RedisCacheProviderSync()
+        public void RedisCacheProviderSync()
         {
             Assert.True(Redis.Store("a", 1));
             Assert.True(Redis.Store("b", 2, TimeSpan.FromSeconds(30)));
@@ -280,7 +280,7 @@ namespace Solrevia.ApplicationBlocks.MultiCacheProviders.Tests
         }
 
         [Fact]
-        public async Task J12_RedisCacheProviderAsync()
+        public async Task RedisCacheProviderAsync()
         {
             Assert.True(await Redis.StoreAsync("a", 1));
             Assert.True(await Redis.StoreAsync("b", 2, TimeSpan.FromSeconds(30)));
